@@ -72,7 +72,8 @@ namespace RootDetectorConverter
 			
 			try
 			{
-				request = (HttpWebRequest) HttpWebRequest.Create(ServiceUrl);
+				string serviceUrl = Environment.GetEnvironmentVariable("ROOT_DETECTOR_REPORT_SERVICE_URL");
+				request = (HttpWebRequest) HttpWebRequest.Create(string.IsNullOrEmpty(serviceUrl) ? ServiceUrl : serviceUrl);
 				request.Method = "POST";
 				request.ContentType = "application/octet-stream";
 				request.ContentLength = mailStream.Length;
