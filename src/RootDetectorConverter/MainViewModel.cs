@@ -83,16 +83,16 @@ namespace RootDetectorConverter
 			
 			List<List<SoilSensorMeasurements>> results = new List<List<SoilSensorMeasurements>>();
 			
-			List<SoilSensorMeasurements> AddOrGetGroup(SoilSensorMeasurements ao)
+			List<SoilSensorMeasurements> AddOrGetGroup(SoilSensorMeasurements measurement)
 			{
-				foreach (var radius in results)
+				foreach (var group in results)
 				{
-					if ((radius.Count == 0) || (radius[0].RadiusInMeters == ao.RadiusInMeters)) return radius;
+					if ((group.Count == 0) || (group[0].RadiusInMeters == measurement.RadiusInMeters)) return group;
 				}
 				
-				List<SoilSensorMeasurements> newRadius = new List<SoilSensorMeasurements>();
-				results.Add(newRadius);
-				return newRadius;
+				List<SoilSensorMeasurements> newGroup = new List<SoilSensorMeasurements>();
+				results.Add(newGroup);
+				return newGroup;
 			}
 			
 			foreach (var measurement in measurements)
