@@ -251,10 +251,10 @@ namespace RootDetectorConverter
 			
 			try
 			{
-				string currentDirectory = Path.GetDirectoryName(typeof(MainWindow).Assembly.Location);
+				string applicationDirectory = Path.GetDirectoryName(typeof(MainWindow).Assembly.Location);
 				string fileName = $"exception {DateTime.UtcNow.ToString("s").Replace(':', '_')}";
 				
-				File.WriteAllText(Path.Combine(currentDirectory, $"{fileName}.txt"), fileContent);
+				File.WriteAllText(Path.Combine(applicationDirectory, $"{fileName}.txt"), fileContent);
 			}
 			catch {}
 		}
