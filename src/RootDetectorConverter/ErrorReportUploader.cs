@@ -57,9 +57,7 @@ namespace RootDetectorConverter
 		private static Stream CompileStream(MailMessage mail)
 		{
 			MimeMessage mimeMessage = MimeMessage.CreateFromMailMessage(mail);
-			MemoryStream stream;
-			
-			stream = new MemoryStream();
+			MemoryStream stream = new MemoryStream();
 			mimeMessage.WriteTo(stream);
 			
 			return stream;

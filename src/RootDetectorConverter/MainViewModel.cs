@@ -45,14 +45,13 @@ namespace RootDetectorConverter
 					currentInputFilePath = inputFilePath;
 					
 					if ((!File.Exists(outputFilePath)) ||
-					    (mainWindow.Dispatcher.Invoke<MessageBoxResult>(
-					    	new Func<MessageBoxResult>(
-					    		() => MessageBox.Show($"The file to be created ({GetOutputFileName(inputFilePath)}) already exists.\n\nWould you like to overwrite it?",
-					    		                      "Overwrite file?",
-					    		                      MessageBoxButton.YesNo,
-					    		                      MessageBoxImage.Question,
-					    		                      MessageBoxResult.Yes,
-					    		                      MessageBoxOptions.DefaultDesktopOnly))) != MessageBoxResult.No))
+					    (mainWindow.Dispatcher.Invoke(
+					    	() => MessageBox.Show($"The file to be created ({GetOutputFileName(inputFilePath)}) already exists.\n\nWould you like to overwrite it?",
+					    	                      "Overwrite file?",
+					    	                      MessageBoxButton.YesNo,
+					    	                      MessageBoxImage.Question,
+					    	                      MessageBoxResult.Yes,
+					    	                      MessageBoxOptions.DefaultDesktopOnly)) != MessageBoxResult.No))
 					{
 						ConvertFile(inputFilePath, outputFilePath);
 					}
@@ -234,7 +233,7 @@ namespace RootDetectorConverter
 				{
 					this.mainWindow.Dispatcher.Invoke(() =>
 					{
-						MessageBox.Show($"An unknown error has occurred. Details of the error were saved into the directory of this application.\n\nPlease send an email to office@vendor.example, describing what happened. Please also attach the error file, and the Root Detector project. Thank you!",
+						MessageBox.Show("An unknown error has occurred. Details of the error were saved into the directory of this application.\n\nPlease send an email to office@vendor.example, describing what happened. Please also attach the error file, and the Root Detector project. Thank you!",
 						                "Error",
 						                MessageBoxButton.OK,
 						                MessageBoxImage.Error,
